@@ -48,7 +48,7 @@ namespace Tools.Tests
         private string[] StoreThumbprints()
         {
             var root = Path.Combine(_home, ".dotnet", "corefx", "cryptography", "x509stores", "root");
-            return Directory.Exists(root) ? Directory.GetFiles(root).Select(Path.GetFileNameWithoutExtension).ToArray()! : [];
+            return Directory.Exists(root) ? Directory.GetFiles(root).Select(f => Path.GetFileNameWithoutExtension(f)).ToArray() : [];
         }
 
         [Fact]

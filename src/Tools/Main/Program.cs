@@ -302,12 +302,12 @@ namespace Tools
             writer.WriteInteger(0);
             writer.WriteIntegerUnsigned(parameters.Modulus!);
             writer.WriteIntegerUnsigned(parameters.Exponent!);
-            writer.WriteIntegerUnsigned(parameters.D!);
+            writer.WriteIntegerUnsigned(parameters.D!.AsSpan().TrimStart((byte)0));
             writer.WriteIntegerUnsigned(parameters.P!);
             writer.WriteIntegerUnsigned(parameters.Q!);
-            writer.WriteIntegerUnsigned(parameters.DP!);
-            writer.WriteIntegerUnsigned(parameters.DQ!);
-            writer.WriteIntegerUnsigned(parameters.InverseQ!);
+            writer.WriteIntegerUnsigned(parameters.DP!.AsSpan().TrimStart((byte)0));
+            writer.WriteIntegerUnsigned(parameters.DQ!.AsSpan().TrimStart((byte)0));
+            writer.WriteIntegerUnsigned(parameters.InverseQ!.AsSpan().TrimStart((byte)0));
             writer.PopSequence();
 
             writer.PopOctetString();
