@@ -2,6 +2,7 @@ using System;
 using System.Diagnostics;
 using System.IO;
 using System.Linq;
+using System.Security.Cryptography;
 using System.Security.Cryptography.X509Certificates;
 using Xunit;
 
@@ -90,6 +91,18 @@ namespace Tools.Tests
         }
 
         [Fact]
+        public void LeafFromOlderCaEndsNoLaterThanCa()
+        {
+            using var rsa = RSA.Create(2048);
+            var request = new CertificateRequest("CN=Old CA", rsa, HashAlgorithmName.SHA256, RSASignaturePadding.Pkcs1);
+            request.CertificateExtensions.Add(new X509BasicConstraintsExtension(true, false, 0, true));
+            using var ca = request.CreateSelfSigned(DateTimeOffset.UtcNow.AddYears(-2), DateTimeOffset.UtcNow.AddYears(1));
+
+            var leaf = X509CertificateGenerator.CreateLeafCertificate(ca, out _);
+            Assert.Equal(ca.NotAfter, leaf.NotAfter);
+        }
+
+        [Fact]
         public void InfoPrintsCertificatesOrWhatIsMissing()
         {
             var empty = Run("cert info --path {dir} --store user");
@@ -142,6 +155,7 @@ namespace Tools.Tests
         [Theory]
         [InlineData("cert enroll --store user", 1, "Option 'path' is required.")]
         [InlineData("cert enroll --path {dir} --store user --expires abc", 1, "'abc'")]
+        [InlineData("cert enroll --path {dir}/missing --store user", 1, "Could not find a part of the path")]
         [InlineData("cert enroll --path {dir} --bogus", 0, "Unknown option or flag: --bogus")]
         [InlineData("cert enroll -p", 0, "Option -p requires a value.")]
         [InlineData("cert enroll --path", 0, "Option --path requires a value.")]
@@ -154,6 +168,7 @@ namespace Tools.Tests
             Assert.Equal(exit, result.Exit);
             Assert.Contains(message, result.Out + result.Err);
             Assert.Empty(Directory.GetFiles(_dir));
+            Assert.Empty(StoreThumbprints());
         }
 
         [Fact]

@@ -147,9 +147,18 @@ namespace Tools
             Debug($"Writing CA certificate to {caCertificatePath}");
             Debug($"Writing leaf certificate to {leafCertificatePath}");
             Debug($"Writing leaf certificate private key to {leafCertificatePrivateKeyPath}");
-            File.WriteAllText(caCertificatePath, caCertificatePem);
-            File.WriteAllText(leafCertificatePath, leafCertificatePem);
-            File.WriteAllText(leafCertificatePrivateKeyPath, leafCertificatePrivateKeyPem);
+            try
+            {
+                File.WriteAllText(caCertificatePath, caCertificatePem);
+                File.WriteAllText(leafCertificatePath, leafCertificatePem);
+                File.WriteAllText(leafCertificatePrivateKeyPath, leafCertificatePrivateKeyPem);
+            }
+            catch
+            {
+                // Don't leave the new CA trusted without its files
+                store.Remove(caCertificate);
+                throw;
+            }
             if (currentCaCertificate != null)
             {
                 store.Remove(currentCaCertificate);

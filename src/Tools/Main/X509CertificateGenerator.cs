@@ -78,10 +78,12 @@ namespace Tools
                 rng.GetBytes(serialNumber);
             }
 
+            // The leaf may not outlive its issuer
+            var notAfter = DateTimeOffset.UtcNow.AddYears(leafCertValidYears);
             X509Certificate2 newCertificate = request.Create(
               caCertificate,
               DateTimeOffset.UtcNow,
-              DateTimeOffset.UtcNow.AddYears(leafCertValidYears),
+              notAfter < caCertificate.NotAfter ? notAfter : caCertificate.NotAfter,
               serialNumber);
             return newCertificate.CopyWithPrivateKey(key);
         }
