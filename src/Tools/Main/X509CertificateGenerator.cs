@@ -48,7 +48,7 @@ namespace Tools
             // Subject alternative names: localhost and 127.0.0.1
             var san = new SubjectAlternativeNameBuilder();
             san.AddDnsName("localhost");
-            san.AddIpAddress(new IPAddress(new byte[] { 127, 0, 0, 1 }));
+            san.AddIpAddress(IPAddress.Loopback);
 
 
             var request = new CertificateRequest(
