@@ -30,8 +30,8 @@ namespace Tools
 							var path = context.GetOption("path");
 							var storeLocation = context.GetOptionDefault("store", "machine") == "user" ? StoreLocation.CurrentUser : StoreLocation.LocalMachine;
 							var force = context.HasFlag("force");
-							var validityDays = context.GetOptionDefault("expires", 90);
-							EnrollCertificate(path, storeLocation, force, validityDays);
+							var minimumValidityDays = context.GetOptionDefault("expires", 90);
+							EnrollCertificate(path, storeLocation, force, minimumValidityDays);
 						})
 					)
 					.AddCommand(new Command("clear", "Remove certificates from the store and files from the directory")
@@ -104,15 +104,15 @@ namespace Tools
             Console.WriteLine(message);
         }
 
-        private static bool CheckCertificateExpiration(X509Certificate2 certificate, int validityDays)
+        private static bool CheckCertificateExpiration(X509Certificate2 certificate, int minimumValidityDays)
         {
             double expirationDays = Math.Round((certificate.NotAfter - DateTime.Now).TotalDays);
-			bool result = expirationDays > validityDays;
-            Debug($"Certificate expires in {expirationDays} days. Expecting at least {validityDays} days. Status: {(result ? "OK" : "EXPIRED")}");
+			bool result = expirationDays > minimumValidityDays;
+            Debug($"Certificate expires in {expirationDays} days. Expecting at least {minimumValidityDays} days. Status: {(result ? "OK" : "EXPIRED")}");
             return result;
         }
 
-        internal static void EnrollCertificate(string outPath, StoreLocation storeLocation, bool force, int validityDays)
+        internal static void EnrollCertificate(string outPath, StoreLocation storeLocation, bool force, int minimumValidityDays)
         {
             X509Certificate2? currentCaCertificate = null;
             var caCertificatePath = Path.Combine(outPath, caCertificateName);
@@ -124,7 +124,7 @@ namespace Tools
                 X509Certificate2 existingLeafCertificate = new X509Certificate2(leafCertificatePath);
                 if (!force)
                 {
-                    if (CheckCertificateExpiration(existingLeafCertificate, validityDays))
+                    if (CheckCertificateExpiration(existingLeafCertificate, minimumValidityDays))
                     {
                         Info("Certificate already exists and is valid.");
                         return;
